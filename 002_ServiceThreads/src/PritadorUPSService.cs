@@ -51,7 +51,7 @@ namespace ServiceThreads
         int timeLeft = 10;
         int activate = 0;
         System.Windows.Forms.Timer timer1 = new System.Windows.Forms.Timer();
-        public delegate void NewMessageDelegate(String NewMessage);
+        public delegate void DelegateMessage(String NewMessage);
         System.Timers.Timer readSerialPort = new System.Timers.Timer();
         System.Timers.Timer OldUPSreadSerialPort = new System.Timers.Timer();
         System.Timers.Timer readPipes = new System.Timers.Timer();
