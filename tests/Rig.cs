@@ -37,20 +37,26 @@ namespace Tests
             new Thread(ListenTestPipe) { IsBackground = true }.Start();
         }
 
-        // Plays the desktop app on "TestPipe": one message a connection.
+        // Plays the desktop app on "TestPipe": one message a connection. Each connection is read
+        // on its own thread, as a client may connect and send nothing (a null reading).
         static void ListenTestPipe()
         {
-            var server = new NamedPipeServerStream("TestPipe", PipeDirection.InOut);
             while (true)
             {
+                var server = new NamedPipeServerStream("TestPipe", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
                 server.WaitForConnection();
-                byte[] buffer = new byte[4096];
-                int read = server.Read(buffer, 0, buffer.Length);
-                server.Disconnect();
-                lock (received)
-                {
-                    received.Add(Encoding.UTF8.GetString(buffer, 0, read));
-                }
+                new Thread(() => Receive(server)) { IsBackground = true }.Start();
+            }
+        }
+
+        static void Receive(NamedPipeServerStream server)
+        {
+            byte[] buffer = new byte[4096];
+            int read = server.Read(buffer, 0, buffer.Length);
+            server.Dispose();
+            lock (received)
+            {
+                received.Add(Encoding.UTF8.GetString(buffer, 0, read));
             }
         }
 
@@ -110,6 +116,21 @@ namespace Tests
                 File.WriteAllText(ValuesFile, "<users><user WindowsTimer=\"" + windowsTimer + "\" FETTimer=\"" + fetTimer + "\" /></users>");
         }
 
+        /// <summary>The messages of the event log's entries written since the given time.</summary>
+        public static List<string> EventLogSince(DateTime start)
+        {
+            using (var log = new EventLog("Application"))
+            {
+                return log.Entries.Cast<EventLogEntry>().Where(entry => entry.TimeGenerated >= start).Select(entry => entry.Message).ToList();
+            }
+        }
+
+        /// <summary>The calls that the shutdown stand-in has recorded.</summary>
+        public static int ShutdownCalls()
+        {
+            return File.Exists("/tmp/shutdown.log") ? File.ReadAllLines("/tmp/shutdown.log").Length : 0;
+        }
+
         public void Dispose()
         {
             File.Delete(ValuesFile);
@@ -163,6 +184,7 @@ namespace Tests
         public ServiceRun()
         {
             File.Delete(LockFile);
+            Rig.ClearMessages();
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceThreads.exe");
             Process.Start(new ProcessStartInfo("mono-service", "-l:" + LockFile + " " + exe) { UseShellExecute = false }).WaitForExit();
             int pid = 0;
@@ -185,6 +207,29 @@ namespace Tests
             if (Running)
                 Process.Start(new ProcessStartInfo("kill", "-TERM " + Pid) { UseShellExecute = false }).WaitForExit();
             Rig.WaitUntil(() => !Running);
+            // Lets the app's side take what the service sent last.
+            Thread.Sleep(300);
+        }
+    }
+
+    /// <summary>
+    /// The service made in this process, for its public members, in an AppDomain of its own:
+    /// unloading the domain ends its timers and threads, as ending mono-service's process does.
+    /// </summary>
+    public class InProcessService : IDisposable
+    {
+        readonly AppDomain domain = AppDomain.CreateDomain("service", null, AppDomain.CurrentDomain.SetupInformation);
+        public readonly PritadorUPSService Service;
+
+        public InProcessService()
+        {
+            Rig.ClearMessages();
+            Service = (PritadorUPSService)domain.CreateInstanceAndUnwrap(typeof(PritadorUPSService).Assembly.FullName, typeof(PritadorUPSService).FullName);
+        }
+
+        public void Dispose()
+        {
+            AppDomain.Unload(domain);
         }
     }
 }

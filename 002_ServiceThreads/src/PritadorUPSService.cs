@@ -100,6 +100,7 @@ namespace ServiceThreads
             SetTimer();
             SetReadTimer();
             OLD_UPS_SetReadTimer();
+            setPipesTimer();
             SerialPortfunction();
         }
         /// <summary>
@@ -291,10 +292,10 @@ namespace ServiceThreads
                 // last matching port wins.
                 foreach (string s in lstCaptions)
                 {
-                    if (s.Substring(0, 6) == "Pritador")
+                    if (s.Substring(0, 8) == "Pritador")
                     {
-                        comportName = (s.Substring(0, 6));
-                        comPortNumber = (s.Substring(12));
+                        comportName = (s.Substring(0, 8));
+                        comPortNumber = (s.Substring(14));
                         NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
                         NewMessage1 = NewMessage;
 
@@ -326,9 +327,8 @@ namespace ServiceThreads
                     }
                 }
             }
-            // The notice goes to the app only when comPortNumber holds exactly this lowercase
-            // text.
-            if (comPortNumber == "not connected")
+            // The notice goes to the app when no caption matched.
+            if (NewMessage1 == "Not connected")
             {
                 _pipeClient = new PipeClient();
                 test = "UPS USB not connected";
@@ -402,10 +402,10 @@ namespace ServiceThreads
 
                     foreach (string s in lstCaptions)
                     {
-                        if (s.Substring(0, 6) == "Pritador")
+                        if (s.Substring(0, 8) == "Pritador")
                         {
-                            comportName = (s.Substring(0, 6));
-                            comPortNumber = (s.Substring(12));
+                            comportName = (s.Substring(0, 8));
+                            comPortNumber = (s.Substring(14));
                             NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
                             NewMessage1 = NewMessage;
 
@@ -475,7 +475,7 @@ namespace ServiceThreads
             }
             try
             {
-                if (comPortNumber != "not connected")
+                if (NewMessage1 != "Not connected")
                 {
                     // Older UPS types are polled with ReadExisting by the 400 ms timer.
                     if (comportName == "Pritador" || comportName == "USB") //old UPS
@@ -846,22 +846,26 @@ namespace ServiceThreads
                         // Pausing the timed read stops its ReadExisting from taking the reply to
                         // this command.
                         readSerialPort.Enabled = false;
+                        // Drops the poll's unread reply, then waits up to ReadTimeout for the
+                        // UPS's answer line.
+                        serialPort1.DiscardInBuffer();
                         byte[] bRead = new Byte[] { 0x20 };
                         serialPort1.Write(bRead, 0, bRead.Length);
-                        // Reads right after the write, so only the bytes that have already arrived
-                        // are returned.
-                        String getDateTime = serialPort1.ReadExisting().Trim('\r', '\n');
+                        String getDateTime = serialPort1.ReadLine().Trim('\r', '\n');
                         _pipeClient.Send(getDateTime, "TestPipe", 500);
                         break;
                     case "c":
-                        // Resumes the 700 ms polling after an "s" or "v" command.
+                        // Resumes the 700 ms polling after an "s" or "v" command, asking for the
+                        // reading that its next tick reads.
                         readSerialPort.Enabled = true;
+                        serialPort1.Write("pritador1c" + "\r\n");
                         break;
                     case "v":
                         readSerialPort.Enabled = false;
+                        serialPort1.DiscardInBuffer();
                         byte[] bRead5 = new Byte[] { 0x76 };
                         serialPort1.Write(bRead5, 0, bRead5.Length);
-                        String getDateTime2 = serialPort1.ReadExisting().Trim('\r', '\n');
+                        String getDateTime2 = serialPort1.ReadLine().Trim('\r', '\n');
                         _pipeClient.Send(getDateTime2, "TestPipe", 500);
                         break;
                }

@@ -23,6 +23,7 @@ namespace UpsDevice
         public event Action<string> Received;
         Process socat;
         string registration;
+        bool open = true;
 
         public SerialLink(string portName, string caption)
         {
@@ -56,15 +57,25 @@ namespace UpsDevice
         public void Write(string text)
         {
             byte[] bytes = Encoding.ASCII.GetBytes(text);
-            socat.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
-            socat.StandardInput.BaseStream.Flush();
+            lock (socat)
+            {
+                if (open)
+                {
+                    socat.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
+                    socat.StandardInput.BaseStream.Flush();
+                }
+            }
         }
 
         public void Dispose()
         {
             File.Delete(registration);
             // socat ends on the end of its input and removes the link.
-            socat.StandardInput.Close();
+            lock (socat)
+            {
+                open = false;
+                socat.StandardInput.Close();
+            }
             socat.WaitForExit();
         }
     }
