@@ -83,7 +83,9 @@ namespace NamedPipeClientSideWinform
         //balancing timer routine: occurs every 500ms and processes the returned data and sends it to the UI
         private void balancing_Timer_tick(object sender, EventArgs e)
         {
-            balancing_data = serialPort1.ReadExisting();
+            // Under Mono, ReadExisting on an empty port waits ReadTimeout and throws, where .NET
+            // returns "": a tick with nothing arrived reads "" as on Windows.
+            balancing_data = serialPort1.BytesToRead > 0 ? serialPort1.ReadExisting() : "";
             int count = 0;
 
             Cursor.Current = Cursors.WaitCursor;
@@ -173,15 +175,15 @@ namespace NamedPipeClientSideWinform
                     foreach (string item in list)
                     {
                        // Checks run from left to right on every caption. Substring throws on a
-                       // caption shorter than 6, 3 or 7 characters. That stops the whole loop and
-                       // goes to the catch, so ports listed after it are not examined.
-                       if (item.Substring(0, 6) == "Pritador")
+                       // caption shorter than 8 characters. That stops the whole loop and goes to
+                       // the catch, so ports listed after it are not examined.
+                       if (item.Substring(0, 8) == "Pritador")
                         {
-                            comportName = item.Substring(0, 6);
+                            comportName = item.Substring(0, 8);
                             // The remainder after the fixed offset has its last character dropped
                             // to give the port name. For example, a remainder of "COM5)" becomes
                             // "COM5".
-                            comPortNumber = item.Substring(12);
+                            comPortNumber = item.Substring(14);
                             com3 = comPortNumber.Substring(0, comPortNumber.Length - 1);
                             // If several captions match, the last one in the list sets the port.
                             com4 = com3;
