@@ -153,7 +153,7 @@ namespace Tests
             Link = new SerialLink(portName, caption);
             Link.Received += text => { lock (got) got.Append(text); };
             if (answers)
-                Ups = new Ups(Link, caption.StartsWith("Silicon") || caption.StartsWith("7000Dy"));
+                Ups = new Ups(Link, caption);
         }
 
         public string Got

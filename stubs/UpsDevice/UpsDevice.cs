@@ -95,15 +95,21 @@ namespace UpsDevice
         string selfTestResult;
         DateTime selfTestStarted = DateTime.MinValue;
 
-        public Ups(SerialLink link, bool newUps)
+        // A caption beginning "Silicon" or "7000Dy" is a newer UPS, any other an older one.
+        public Ups(SerialLink link, string caption)
         {
             this.link = link;
-            this.newUps = newUps;
+            newUps = caption.StartsWith("Silicon") || caption.StartsWith("7000Dy");
             link.Received += Receive;
             if (!newUps)
             {
                 new Thread(SendMains) { IsBackground = true }.Start();
             }
+        }
+
+        public bool Newer
+        {
+            get { return newUps; }
         }
 
         // The older UPS sends its mains state, ended by a NUL, every 300 ms.
@@ -127,12 +133,13 @@ namespace UpsDevice
                 {
                     string buffered = pending.ToString();
                     int length;
+                    int lineEnd = buffered.IndexOf("\r\n");
                     if (buffered[0] == ' ' || buffered[0] == 'v')
                         length = 1;
                     else if (Regex.IsMatch(buffered, @"^pritador1p\d\d"))
                         length = 12;
-                    else if (buffered.Contains("\r\n"))
-                        length = buffered.IndexOf("\r\n") + 2;
+                    else if (lineEnd >= 0)
+                        length = lineEnd + 2;
                     else
                         break;
                     pending.Remove(0, length);
@@ -250,10 +257,9 @@ namespace UpsDevice
         static void Main(string[] args)
         {
             SerialLink link = new SerialLink(args[0], args[1]);
-            bool newUps = args[1].StartsWith("Silicon") || args[1].StartsWith("7000Dy");
-            Ups ups = new Ups(link, newUps);
+            Ups ups = new Ups(link, args[1]);
             Console.CancelKeyPress += (sender, e) => link.Dispose();
-            Console.WriteLine((newUps ? "Newer" : "Older") + " UPS on " + args[0] + ", mains present. Type 5 (mains present), 6 (mains lost) or q (quit).");
+            Console.WriteLine((ups.Newer ? "Newer" : "Older") + " UPS on " + args[0] + ", mains present. Type 5 (mains present), 6 (mains lost) or q (quit).");
             string line;
             while ((line = Console.ReadLine()) != "q")
             {
