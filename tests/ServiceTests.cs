@@ -48,6 +48,24 @@ namespace Tests
         }
 
         [Fact]
+        public void NewUpsPollAsksAgainAfterATickThatFindsNoReply()
+        {
+            Rig.SaveTimers("30", "20");
+            using (var device = new Device("COM3", NewUps, answers: false))
+            {
+                int asked = 0;
+                // Answers every command but the first "pritador1c".
+                device.Link.Received += command => { if (++asked != 2) device.Link.Write("5 Stack 13.50V\r\n"); };
+                using (new ServiceRun())
+                {
+                    Assert.True(device.WaitFor("pritador1v\r\npritador1c\r\npritador1c\r\npritador1c\r\n"));
+                    Rig.ClearMessages();
+                    Assert.NotNull(Rig.WaitForMessage(m => m == " Stack 13.50V"));
+                }
+            }
+        }
+
+        [Fact]
         public void S3_OldUpsPollSendsTheMainsState()
         {
             Rig.SaveTimers("30", "20");

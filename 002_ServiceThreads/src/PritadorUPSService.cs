@@ -187,6 +187,7 @@ namespace ServiceThreads
                                 // not parse, timeLeft becomes 0 and the next tick goes straight to
                                 // shutdown.
                                 int.TryParse(WindowsShutdown, out timeLeft);
+                                timershutonce = 1;
                                 using (EventLog eventLog = new EventLog("Application"))
                                 {
                                     eventLog.Source = "UPS-Pritador";
@@ -700,9 +701,14 @@ namespace ServiceThreads
             {
                 // The first character is the power state and the rest is stack data. For example
                 // "5V1.2" gives PFOPower "5" and Stackdata "V1.2". An empty read makes Substring
-                // throw, and the catch reports the UPS as not connected.
-                PowerLoss = serialPort1.ReadExisting().Trim('\r', '\n');
+                // throw, and the catch reports the UPS as not connected. Under Mono, ReadExisting
+                // on an empty port waits ReadTimeout and throws, where .NET returns "": a tick with
+                // nothing arrived reads "" as on Windows.
+                PowerLoss = (serialPort1.BytesToRead > 0 ? serialPort1.ReadExisting() : "").Trim('\r', '\n');
                 PowerLossTrim = PowerLoss.TrimEnd('\r', '\n');
+                // Asks for the next reading before the parse, so that a tick that finds no reply
+                // still asks again. The reply is read on the next tick, 700 ms later.
+                serialPort1.Write("pritador1c" + "\r\n");
                 int x = PowerLossTrim.Length;
                 prePFO = PowerLossTrim.Substring(0, 1);
                 prePFO1 = prePFO.Replace("\n", "").Replace("\r", "");
@@ -728,9 +734,6 @@ namespace ServiceThreads
                         File.WriteAllText(versionfile, GetVersion + " " + AppGUIversion + Environment.NewLine);
                     }
                 }
-                // Asks for the next reading. The reply is read on the next tick, 700 ms later.
-                serialPort1.Write("pritador1c" + "\r\n");
-
                 if (PFOPower == "5" || PFOPower == "6")
                 {
                     if (PFOPower == "5")
@@ -754,6 +757,7 @@ namespace ServiceThreads
                         if (!(eventLog1))
                         {
                             int.TryParse(WindowsShutdown, out timeLeft);
+                            timershutonce = 1;
                             using (EventLog eventLog = new EventLog("Application"))
                             {
                                 eventLog.Source = "UPS-Pritador";
@@ -767,9 +771,9 @@ namespace ServiceThreads
                 // Only payloads longer than 2 characters are forwarded as stack data.
                 if (Stackdata.Length > 2)
                 {
-                    // When the payload ends in "\n6", only its first 3 characters are kept, and
-                    // both sends below carry that value.
-                    if (Stackdata.EndsWith("\n6"))
+                    // When the payload ends in "\n6" (tested before its line breaks were removed),
+                    // only its first 3 characters are kept, and both sends below carry that value.
+                    if (Test.EndsWith("\n6"))
                     {
                         Stackdata = Stackdata.Substring(0, 3);
                         _pipeClient.Send(Stackdata, "TestPipe", 500);
@@ -807,14 +811,13 @@ namespace ServiceThreads
             StringBuilder messageBuilder = new StringBuilder();
             string messageChunk = string.Empty;
             // Reads 5-byte chunks until the message is complete, which needs a pipe in message
-            // mode. Each chunk is decoded at its full 5 bytes, so a short last chunk adds NUL
-            // characters from the freshly zeroed buffer.
+            // mode. Each chunk is decoded up to the bytes read.
             byte[] messageBuffer = new byte[5];
 
             do
             {
-                namedPipeClient.Read(messageBuffer, 0, messageBuffer.Length);
-                messageChunk = Encoding.UTF8.GetString(messageBuffer);
+                int read = namedPipeClient.Read(messageBuffer, 0, messageBuffer.Length);
+                messageChunk = Encoding.UTF8.GetString(messageBuffer, 0, read);
                 messageBuilder.Append(messageChunk);
                 messageBuffer = new byte[messageBuffer.Length];
             }
@@ -888,8 +891,8 @@ namespace ServiceThreads
             if (timeLeft > 1)
             {
                 timeLeft--;
-                // Marks that the countdown ran at least one step. dataSend writes to the UPS only
-                // while this flag is set.
+                // Marks a countdown under way, as does its start, so that one of 1 or less still
+                // sends. dataSend writes to the UPS only while this flag is set.
                 timershutonce = 1;
             }
             else
