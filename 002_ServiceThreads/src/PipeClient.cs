@@ -32,20 +32,24 @@ namespace ServiceThreads
 
         private void AsyncSend(IAsyncResult iar)
         {
+            NamedPipeClientStream pipeStream = (NamedPipeClientStream)iar.AsyncState;
             try
             {
-                NamedPipeClientStream pipeStream = (NamedPipeClientStream)iar.AsyncState;
                 pipeStream.EndWrite(iar);
                 pipeStream.Flush();
                 // Waits until the reader has taken all bytes before closing, so the message is not
                 // cut off.
                 pipeStream.WaitForPipeDrain();
-                pipeStream.Close();
-                pipeStream.Dispose();
             }
             catch (Exception e)
             {
                 Debug.WriteLine(e.Message);
+            }
+            finally
+            {
+                // Closes the pipe also when the reader has gone before or during the write.
+                pipeStream.Close();
+                pipeStream.Dispose();
             }
         }
     }
