@@ -101,6 +101,23 @@ namespace Tests
         }
 
         [Fact]
+        public void GetMenuAsksTwiceMoreAtMostWhenTheReplyIsNotTheMenu()
+        {
+            using (var device = new Device("COM3", ServiceTests.NewUps, answers: false))
+            using (var form = Open())
+            {
+                int asked = 0;
+                device.Link.Received += command => device.Link.Write(++asked < 6 ? "Busy\r\n" : "Invalid Cmd\r\nMenu:\r\n");
+                Button(form, "get_data_btn").PerformClick();
+                Assert.Equal(3, asked);
+                Assert.Equal("", Text(form));
+                Button(form, "get_data_btn").PerformClick();
+                Assert.Equal(6, asked);
+                Assert.Equal("Menu:\r\n", Text(form));
+            }
+        }
+
+        [Fact]
         public void F3_SelfTestResultsPollsUntilTheResult()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
@@ -266,7 +283,7 @@ namespace Tests
         }
 
         [Fact]
-        public void GetCapsDataAsksAgainUntilAReplyBeginsCapAndTheThirdTimeWantsALineBreakFirst()
+        public void GetCapsDataAsksAgainUntilAReplyBeginsCapAndTheThirdTimeAlsoTakesALineBreakFirst()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps, answers: false))
             using (var form = Open())
@@ -294,7 +311,7 @@ namespace Tests
         }
 
         [Fact]
-        public void BalancingStaysDisabledUntilAChunkBeginsWithALineBreakAndItsResult()
+        public void BalancingStaysDisabledUntilAChunkHoldsALineBreakAndItsResult()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps, answers: false))
             using (var form = Open())
@@ -305,9 +322,9 @@ namespace Tests
                 device.Link.Write(".");
                 Pump(700);
                 Assert.False(Button(form, "balancing_btn").Enabled);
-                device.Link.Write("\r\nFAILED");
+                device.Link.Write(".\r\nFAILED");
                 Assert.True(Pump(() => Button(form, "balancing_btn").Enabled, 2000));
-                Assert.Equal("PASSED\r\n.\r\nFAILED\r\n", Text(form));
+                Assert.Equal("PASSED\r\n..\r\nFAILED\r\n", Text(form));
             }
         }
 

@@ -78,6 +78,7 @@ namespace NamedPipeClientSideWinform
         private bool pressedCombo = false;
         private bool pressedCombo2 = false;
         int counter1 = 0;
+        int counter2 = 0;
 
 
         //balancing timer routine: occurs every 500ms and processes the returned data and sends it to the UI
@@ -105,10 +106,10 @@ namespace NamedPipeClientSideWinform
                 }             
               
 
-                // The test ends only when a single read chunk begins with CRLF followed by PASSED
-                // or FAILED. If that marker is split across reads or has other text before it, the
-                // timer keeps running and the button stays disabled.
-                if ((balancing_data.StartsWith("\r\nPASSED"))|| (balancing_data.StartsWith("\r\nFAILED")))
+                // The test ends when a single read chunk holds CRLF followed by PASSED or FAILED,
+                // also after progress dots in the same chunk. If that marker is split across
+                // reads, the timer keeps running and the button stays disabled.
+                if ((balancing_data.Contains("\r\nPASSED"))|| (balancing_data.Contains("\r\nFAILED")))
                 {
 
                     balancing_Timer.Stop();
@@ -339,12 +340,14 @@ namespace NamedPipeClientSideWinform
                 textBox1.Text = PowerLoss.Remove(0, 13);
                 Cursor.Current = Cursors.Default;
             }
-            else
+            else if (counter2 <= 1)
             {
-                // Any other reply repeats the whole exchange. This recursion has no limit, and
-                // each retry costs another 2300 ms.
+                // Any other reply repeats the whole exchange, twice at most as for the caps data,
+                // and each retry costs another 2300 ms.
+                counter2++;
                 get_data_btn_Click(sender, e);
             }
+            counter2 = 0;
 
             
 
@@ -393,8 +396,8 @@ namespace NamedPipeClientSideWinform
             String CapsInfo = serialPort1.ReadExisting();
 
             // The first two replies that do not start with "Cap" cause a retry. On the third call
-            // only a reply starting with CRLF "Cap" is shown, and counter1 is reset whether or not
-            // it matched.
+            // a reply starting with "Cap" or CRLF "Cap" is shown, and counter1 is reset whether or
+            // not it matched.
             if (counter1 <= 1)
             {
                 if (CapsInfo.StartsWith("Cap"))
@@ -410,7 +413,7 @@ namespace NamedPipeClientSideWinform
             }
             else
             {
-                if (CapsInfo.StartsWith("\r\nCap"))
+                if (CapsInfo.StartsWith("Cap") || CapsInfo.StartsWith("\r\nCap"))
                 {
                     textBox1.Text = CapsInfo;
                     Cursor.Current = Cursors.Default;
