@@ -67,7 +67,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F1_OpenStopsTheServiceThenOpensTheNewUpsPortWithTheHiddenButtonsHidden()
+        public void OpenStopsTheServiceThenOpensTheNewUpsPortWithTheHiddenButtonsHidden()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var service = new ServiceRun())
@@ -89,7 +89,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F2_GetMenuShowsTheMenuAfterTheInvalidPrefix()
+        public void GetMenuShowsTheMenuAfterTheInvalidPrefix()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())
@@ -118,7 +118,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F3_SelfTestResultsPollsUntilTheResult()
+        public void SelfTestResultsPollsUntilTheResult()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())
@@ -132,7 +132,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F4_BalancingTestAppendsTheDotsUntilItsResult()
+        public void BalancingTestAppendsTheDotsUntilItsResult()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())
@@ -145,7 +145,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F5_GetCapsDataShowsTheCapsData()
+        public void GetCapsDataShowsTheCapsData()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())
@@ -157,7 +157,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F6_ToggleChargingSendsItsCommand()
+        public void ToggleChargingSendsItsCommand()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())
@@ -168,7 +168,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F7_ClearStopsBothPollsAndEmptiesTheBox()
+        public void ClearStopsBothPollsAndEmptiesTheBox()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())
@@ -190,7 +190,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F8_HiddenKeysShowToggleOutputAndEraseSelfTest()
+        public void HiddenKeysShowToggleOutputAndEraseSelfTest()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())
@@ -202,7 +202,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F9_ToggleOutputSendsItsCommandAndHidesItself()
+        public void ToggleOutputSendsItsCommandAndHidesItself()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())
@@ -215,7 +215,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F10_EraseSelfTestShowsTheReplyAndHidesItself()
+        public void EraseSelfTestShowsTheReplyAndHidesItself()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())
@@ -229,7 +229,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F11_CloseStopsBothPollsAndTellsTheUserToStartTheService()
+        public void CloseStopsBothPollsAndTellsTheUserToStartTheService()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())
@@ -256,7 +256,7 @@ namespace Tests
         }
 
         [Fact]
-        public void F12_TestDataShowsTheUpsDateAndTime()
+        public void TestDataShowsTheUpsDateAndTime()
         {
             using (var device = new Device("COM3", ServiceTests.NewUps))
             using (var form = Open())

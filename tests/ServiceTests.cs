@@ -19,7 +19,7 @@ namespace Tests
         const string Reading = "5 Stack 13.50V Charging ON Output ON";
 
         [Fact]
-        public void S1_StartWritesTheDefaultTimersAndAsksTheNewUpsForItsVersionThenPolls()
+        public void StartWritesTheDefaultTimersAndAsksTheNewUpsForItsVersionThenPolls()
         {
             Rig.SaveTimers(null, null);
             using (var device = new Device("COM3", NewUps))
@@ -33,7 +33,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S2_NewUpsPollSendsTheStateAndStackDataAndSavesTheVersion()
+        public void NewUpsPollSendsTheStateAndStackDataAndSavesTheVersion()
         {
             Rig.SaveTimers("30", "20");
             string versionFile = PritadorUPSService.AppDataFolder + "\\version.txt";
@@ -66,7 +66,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S3_OldUpsPollSendsTheMainsState()
+        public void OldUpsPollSendsTheMainsState()
         {
             Rig.SaveTimers("30", "20");
             using (var device = new Device("COM4", OldUps))
@@ -77,7 +77,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S4_MainsLossCountsDownWithTheSavedTimersThenCutsOffTheUpsAndShutsWindowsDown()
+        public void MainsLossCountsDownWithTheSavedTimersThenCutsOffTheUpsAndShutsWindowsDown()
         {
             Rig.SaveTimers("2", "20");
             DateTime start = DateTime.Now;
@@ -102,7 +102,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S5_AppCommandsSetTheTimesAndPassTheUpsDateAndVersionThenResumeThePoll()
+        public void AppCommandsSetTheTimesAndPassTheUpsDateAndVersionThenResumeThePoll()
         {
             Rig.SaveTimers("30", "30");
             using (var device = new Device("COM3", NewUps))
@@ -122,7 +122,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S6_TheLastReadingIsSentAgainEverySecond()
+        public void TheLastReadingIsSentAgainEverySecond()
         {
             Rig.SaveTimers("30", "20");
             using (new Device("COM3", NewUps))
@@ -136,7 +136,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S7_ComportCheckTellsTheAppOnlyWhenNoUpsIsAttached()
+        public void ComportCheckTellsTheAppOnlyWhenNoUpsIsAttached()
         {
             Rig.SaveTimers("30", "20");
             var device = new Device("COM4", OldUps);
@@ -152,7 +152,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S8_StopUnhooksThePipeHandlerSoLaterCommandsNoLongerReachTheService()
+        public void StopUnhooksThePipeHandlerSoLaterCommandsNoLongerReachTheService()
         {
             Rig.SaveTimers("30", "20");
             using (var device = new Device("COM3", NewUps))
