@@ -26,8 +26,8 @@ namespace ServiceThreads
     {
         string PowerLoss;
         string PowerLossTrim;
-        string Test;
-        string Test1;
+        string Payload;
+        string PayloadTrim;
         string GetVersion;
         string Timetoshut;
         int shutdownTime;
@@ -40,9 +40,9 @@ namespace ServiceThreads
         private static System.Timers.Timer TimerToShut;
         private const string UpsFolder = @"Pritador\PritadorUPS";
         String comportName;
-        public string test = "";
+        public string notConnectedMessage = "";
         public string UPS7000PFO = "";
-        bool eventLog1 = true;
+        bool powerLossLogged = true;
         public string ShutFet = "20";
         public string comPortNumber = "COM21";
         int serialportLenght;
@@ -150,7 +150,6 @@ namespace ServiceThreads
                     // Splits on NUL characters, so only the text before the first NUL is tested.
                     // For example "6\0\0" gives data[0] = "6".
                     string[] data = System.Text.RegularExpressions.Regex.Split(PowerLoss, "\0");
-                    int x = PowerLoss.Length;
                     // "5" means mains present and "6" means mains lost. Anything else goes to the
                     // app unchanged with a "p" prefix.
                     if (data[0] == "5" || data[0] == "6")
@@ -162,16 +161,16 @@ namespace ServiceThreads
                             // reloaded on the next loss transition.
                             TimerToShut.Stop();
                             // Logging of power detected 
-                            if (eventLog1)
+                            if (powerLossLogged)
                             {
                                 using (EventLog eventLog = new EventLog("Application"))
                                 {
                                     eventLog.Source = "UPS-Pritador";
                                     eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Power detected ShutDownFet: " + ShutdownFet, EventLogEntryType.Information, 101, 1);
                                 }
-                                // eventLog1 toggles on each transition, so a long run of identical
-                                // readings writes only one event log entry.
-                                eventLog1 = false;
+                                // powerLossLogged toggles on each transition, so a long run of
+                                // identical readings writes only one event log entry.
+                                powerLossLogged = false;
                             }
                             _pipeClient.Send(trimPFO, "TestPipe", 500);
                         }
@@ -180,7 +179,7 @@ namespace ServiceThreads
                             // Starts or continues the countdown. Each 750 ms tick of TimerToShut
                             // takes one from timeLeft.
                             TimerToShut.Enabled = true;
-                            if (!(eventLog1))
+                            if (!(powerLossLogged))
                             {
                                 // Reloads the countdown only on the transition into loss, so
                                 // repeated "6" readings do not restart it. If WindowsShutdown does
@@ -193,7 +192,7 @@ namespace ServiceThreads
                                     eventLog.Source = "UPS-Pritador";
                                     eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Power loss detected ShutDownFet: " + ShutdownFet, EventLogEntryType.Information, 101, 1);
                                 }
-                                eventLog1 = true;
+                                powerLossLogged = true;
                             }
 
                             _pipeClient.Send(trimPFO, "TestPipe", 500);
@@ -256,7 +255,7 @@ namespace ServiceThreads
             ShutdownFet = ShutFet.Substring(0, 2);
             int.TryParse(ShutdownFet, out shutdownTime);
 
-            if (!(eventLog1))
+            if (!(powerLossLogged))
             {
                 //trim the shutdown fet data
                 WindowsShutdown = ShutFet.Substring(3, 2);
@@ -266,7 +265,7 @@ namespace ServiceThreads
                     eventLog.Source = "UPS-Pritador";
                     eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Power loss detected ShutDownFet: " + ShutdownFet, EventLogEntryType.Information, 101, 1);
                 }
-                eventLog1 = true;
+                powerLossLogged = true;
             }
         }
         /// <summary>
@@ -275,8 +274,8 @@ namespace ServiceThreads
         /// </summary>
         public void comportCheck()
         {
-            string NewMessage = "Not connected";
-            string NewMessage1 = "Not connected";
+            string foundPortName = "Not connected";
+            string portName = "Not connected";
             readPipes.Enabled = true;
             using (var searcher = new ManagementObjectSearcher("SELECT * FROM WIN32_SerialPort"))
             {
@@ -297,8 +296,8 @@ namespace ServiceThreads
                     {
                         comportName = (s.Substring(0, 8));
                         comPortNumber = (s.Substring(14));
-                        NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                        NewMessage1 = NewMessage;
+                        foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                        portName = foundPortName;
 
                     }
 
@@ -306,8 +305,8 @@ namespace ServiceThreads
                     {
                         comportName = (s.Substring(0, 6));
                         comPortNumber = (s.Substring(16));
-                        NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                        NewMessage1 = NewMessage;
+                        foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                        portName = foundPortName;
                     }
                     if (s.Substring(0, 3) == "USB")
                     {
@@ -316,24 +315,24 @@ namespace ServiceThreads
                         // closing bracket. For example "USB Serial Port (COM3)": Substring(17)
                         // gives "COM3)", which becomes "COM3".
                         comPortNumber = (s.Substring(17));
-                        NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                        NewMessage1 = NewMessage;
+                        foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                        portName = foundPortName;
                     }
                     if (s.Substring(0, 7) == "Silicon")
                     {
                         comportName = (s.Substring(0, 7));
                         comPortNumber = (s.Substring(40));
-                        NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                        NewMessage1 = NewMessage;
+                        foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                        portName = foundPortName;
                     }
                 }
             }
             // The notice goes to the app when no caption matched.
-            if (NewMessage1 == "Not connected")
+            if (portName == "Not connected")
             {
                 _pipeClient = new PipeClient();
-                test = "UPS USB not connected";
-                _pipeClient.Send(test, "TestPipe", 500);
+                notConnectedMessage = "UPS USB not connected";
+                _pipeClient.Send(notConnectedMessage, "TestPipe", 500);
 
                 PFOPower = "UPS USB not connected";
                 Stackdata = "UPS USB not connected";
@@ -358,8 +357,8 @@ namespace ServiceThreads
         public void SerialPortfunction()
         {
 
-            string NewMessage = "COM21";
-            string NewMessage1 = "Not connected";
+            string foundPortName = "COM21";
+            string portName = "Not connected";
             readPipes.Enabled = true;
             #region Saved Values
             // The first run writes default timers: Windows 5 and FET 30.
@@ -381,8 +380,8 @@ namespace ServiceThreads
                 // If there are several user elements, the values of the last one are kept.
                 foreach (var name in doc2.Root.Elements("user"))
                 {
-                    WindowsShutdown = (name.Attribute("WindowsTimer").Value.ToString());
-                    ShutdownFet = (name.Attribute("FETTimer").Value.ToString());
+                    WindowsShutdown = name.Attribute("WindowsTimer").Value;
+                    ShutdownFet = name.Attribute("FETTimer").Value;
                 }
             }
             #endregion
@@ -407,8 +406,8 @@ namespace ServiceThreads
                         {
                             comportName = (s.Substring(0, 8));
                             comPortNumber = (s.Substring(14));
-                            NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                            NewMessage1 = NewMessage;
+                            foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                            portName = foundPortName;
 
                         }
 
@@ -416,8 +415,8 @@ namespace ServiceThreads
                         {
                             comportName = (s.Substring(0, 6));
                             comPortNumber = (s.Substring(16));
-                            NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                            NewMessage1 = NewMessage;
+                            foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                            portName = foundPortName;
                         }
                         if (s.Substring(0, 3) == "USB")
                         {
@@ -429,37 +428,37 @@ namespace ServiceThreads
                                 // after the 17-character "USB Serial Port (" prefix. For example
                                 // 23 characters gives "COM12)", which becomes "COM12".
                                 comPortNumber = (s.Substring(17));
-                                NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                                NewMessage1 = NewMessage;
+                                foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                                portName = foundPortName;
                             }
                             if (x == 22)
                             {
                                 comportName = (s.Substring(0, 3));
                                 comPortNumber = (s.Substring(17));
-                                NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                                NewMessage1 = NewMessage;
+                                foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                                portName = foundPortName;
                             }
                             if (x == 24)
                             {
                                 comportName = (s.Substring(0, 3));
                                 comPortNumber = (s.Substring(19));
-                                NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                                NewMessage1 = NewMessage;
+                                foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                                portName = foundPortName;
                             }
                             if (x == 25)
                             {
                                 comportName = (s.Substring(0, 3));
                                 comPortNumber = (s.Substring(19));
-                                NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                                NewMessage1 = NewMessage;
+                                foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                                portName = foundPortName;
                             }
                         }
                         if (s.Substring(0, 7) == "Silicon")
                         {
                             comportName = (s.Substring(0, 7));
                             comPortNumber = (s.Substring(40));
-                            NewMessage = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                            NewMessage1 = NewMessage;
+                            foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                            portName = foundPortName;
                         }
                     }
 
@@ -470,18 +469,18 @@ namespace ServiceThreads
                 using (EventLog eventLog = new EventLog("Application"))
                 {
                     eventLog.Source = "UPS-Pritador";
-                    eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Error in Comport/comportname/comportnumber: " + NewMessage1 + "  " + comportName + " " + ex.ToString() + " " + comPortNumber + ex, EventLogEntryType.Information, 101, 1);
+                    eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Error in Comport/comportname/comportnumber: " + portName + "  " + comportName + " " + ex.ToString() + " " + comPortNumber + ex, EventLogEntryType.Information, 101, 1);
                 }
                 serialPort1.Close();
             }
             try
             {
-                if (NewMessage1 != "Not connected")
+                if (portName != "Not connected")
                 {
                     // Older UPS types are polled with ReadExisting by the 400 ms timer.
                     if (comportName == "Pritador" || comportName == "USB") //old UPS
                     {
-                        serialPort1.PortName = NewMessage1;
+                        serialPort1.PortName = portName;
                         serialPort1.BaudRate = 9600;
                         serialPort1.Parity = Parity.None;
                         serialPort1.StopBits = StopBits.One;
@@ -501,7 +500,7 @@ namespace ServiceThreads
                         {
                             serialPort1.Close();
                         }
-                        serialPort1.PortName = NewMessage1;
+                        serialPort1.PortName = portName;
                         serialPort1.BaudRate = 9600;
                         serialPort1.Parity = Parity.None;
                         serialPort1.StopBits = StopBits.One;
@@ -512,11 +511,9 @@ namespace ServiceThreads
                         // up by SerilPortTimedRead, which matches on "V" or "e".
                         if (GetVersionactivate == 0)
                         {
-                            byte[] bytVersion = new byte[] { 0x76 };
                             byte[] serialVersion = new byte[] { 0x64, 0x79, 0x6E, 0x69, 0x63, 0x73, 0x31, 0x76 }; //pritador1v
-                            string testVersion = "pritador1v" + "\r\n";
                             // The command is sent as text ended by CR LF.
-                            serialPort1.Write(testVersion);
+                            serialPort1.Write("pritador1v" + "\r\n");
                             GetVersionactivate = 1;
                         }
                         readSerialPort.Enabled = true;
@@ -525,8 +522,8 @@ namespace ServiceThreads
                 else
                 {
                     _pipeClient = new PipeClient();
-                    test = "UPS USB not connected";
-                    _pipeClient.Send(test, "TestPipe", 500);
+                    notConnectedMessage = "UPS USB not connected";
+                    _pipeClient.Send(notConnectedMessage, "TestPipe", 500);
 
                     PFOPower = "UPS USB not connected";
                     Stackdata = "UPS USB not connected";
@@ -538,7 +535,7 @@ namespace ServiceThreads
                 using (EventLog eventLog = new EventLog("Application"))
                 {
                     eventLog.Source = "UPS-Pritador";
-                    eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Error in Comport/comportname/comportnumber: " + NewMessage1 +  "  " + ex.ToString() +" "+ comPortNumber +ex, EventLogEntryType.Information, 101, 1);
+                    eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Error in Comport/comportname/comportnumber: " + portName +  "  " + ex.ToString() +" "+ comPortNumber +ex, EventLogEntryType.Information, 101, 1);
                 }
                 serialPort1.Close();
 
@@ -559,7 +556,6 @@ namespace ServiceThreads
                 if (PowerLoss != null && PowerLoss != "")
                 {
                     string [] data = System.Text.RegularExpressions.Regex.Split(PowerLoss, "\0");
-                    int x = PowerLoss.Length;
                     if (data[0] == "5" || data[0] == "6")
                         {
                         string trimPFO = data[0];
@@ -567,14 +563,14 @@ namespace ServiceThreads
                         {
                             
                             // Logging of power detected 
-                            if (eventLog1)
+                            if (powerLossLogged)
                             {
                                 using (EventLog eventLog = new EventLog("Application"))
                                 {
                                     eventLog.Source = "UPS-Pritador";
                                     eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Power detected ShutDownFet: " + ShutdownFet, EventLogEntryType.Information, 101, 1);
                                 }
-                                eventLog1 = false;
+                                powerLossLogged = false;
                             }
                             _pipeClient.Send(trimPFO, "TestPipe", 500);
                             // Only "5" and "6" readings reach the shared append below the branch,
@@ -584,7 +580,7 @@ namespace ServiceThreads
                         }
                         else
                         {
-                            if (!(eventLog1))
+                            if (!(powerLossLogged))
                             {
                                 int.TryParse(WindowsShutdown, out timeLeft);
                                 using (EventLog eventLog = new EventLog("Application"))
@@ -592,7 +588,7 @@ namespace ServiceThreads
                                     eventLog.Source = "UPS-Pritador";
                                     eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Power loss detected ShutDownFet: " + ShutdownFet, EventLogEntryType.Information, 101, 1);
                                 }
-                                eventLog1 = true;
+                                powerLossLogged = true;
                             }
 
                             _pipeClient.Send(trimPFO, "TestPipe", 500);
@@ -640,14 +636,14 @@ namespace ServiceThreads
                         TimerToShut.Stop();
 
                         // Logging of power detected 
-                        if (eventLog1)
+                        if (powerLossLogged)
                         {
                             using (EventLog eventLog = new EventLog("Application"))
                             {
                                 eventLog.Source = "UPS-Pritador";
                                 eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Power detected ShutDownFet: " + ShutdownFet, EventLogEntryType.Information, 101, 1);
                             }
-                            eventLog1 = false;
+                            powerLossLogged = false;
                         }
                         _pipeClient.Send(PowerLossTrim, "TestPipe", 500);
 
@@ -656,7 +652,7 @@ namespace ServiceThreads
                     else
                     {
                         TimerToShut.Enabled = true;
-                        if (!(eventLog1))
+                        if (!(powerLossLogged))
                         {
                             int.TryParse(WindowsShutdown, out timeLeft);
                             using (EventLog eventLog = new EventLog("Application"))
@@ -664,7 +660,7 @@ namespace ServiceThreads
                                 eventLog.Source = "UPS-Pritador";
                                 eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Power loss detected ShutDownFet: " + ShutdownFet, EventLogEntryType.Information, 101, 1);
                             }
-                            eventLog1 = true;
+                            powerLossLogged = true;
                         }
 
                         _pipeClient.Send(PowerLossTrim, "TestPipe", 500);
@@ -709,19 +705,18 @@ namespace ServiceThreads
                 // Asks for the next reading before the parse, so that a tick that finds no reply
                 // still asks again. The reply is read on the next tick, 700 ms later.
                 serialPort1.Write("pritador1c" + "\r\n");
-                int x = PowerLossTrim.Length;
                 prePFO = PowerLossTrim.Substring(0, 1);
                 prePFO1 = prePFO.Replace("\n", "").Replace("\r", "");
-                Test = PowerLossTrim.Substring(1, x - 1);
-                Test1 = Test.Replace("\n", "").Replace("\r", "");
-                Stackdata = Test1;
+                Payload = PowerLossTrim.Substring(1);
+                PayloadTrim = Payload.Replace("\n", "").Replace("\r", "");
+                Stackdata = PayloadTrim;
                 PFOPower = prePFO1;
                 _pipeClient = new PipeClient();
                 // Version replies start with "V" or "e". The file keeps only the latest firmware
                 // version and the app version.
-                if (Test1.StartsWith("V") || Test1.StartsWith("e"))
+                if (PayloadTrim.StartsWith("V") || PayloadTrim.StartsWith("e"))
                 {
-                    GetVersion = Test1;
+                    GetVersion = PayloadTrim;
                     if (!File.Exists(versionfile))
                     {
                         // Dispose releases the handle from File.Create before WriteAllText opens
@@ -740,21 +735,21 @@ namespace ServiceThreads
                     {
                         TimerToShut.Stop();
                         // Logging of power detected 
-                        if (eventLog1)
+                        if (powerLossLogged)
                         {
                             using (EventLog eventLog = new EventLog("Application"))
                             {
                                 eventLog.Source = "UPS-Pritador";
                                 eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Power detected ShutDownFet: " + ShutdownFet, EventLogEntryType.Information, 101, 1);
                             }
-                            eventLog1 = false;
+                            powerLossLogged = false;
                         }
                         _pipeClient.Send(PFOPower, "TestPipe", 500);
                     }
                     else
                     {
                         TimerToShut.Enabled = true;
-                        if (!(eventLog1))
+                        if (!(powerLossLogged))
                         {
                             int.TryParse(WindowsShutdown, out timeLeft);
                             timershutonce = 1;
@@ -763,7 +758,7 @@ namespace ServiceThreads
                                 eventLog.Source = "UPS-Pritador";
                                 eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Power loss detected ShutDownFet: " + ShutdownFet, EventLogEntryType.Information, 101, 1);
                             }
-                            eventLog1 = true;
+                            powerLossLogged = true;
                         }
                         _pipeClient.Send(PFOPower, "TestPipe", 500);
                     }
@@ -773,7 +768,7 @@ namespace ServiceThreads
                 {
                     // When the payload ends in "\n6" (tested before its line breaks were removed),
                     // only its first 3 characters are kept, and both sends below carry that value.
-                    if (Test.EndsWith("\n6"))
+                    if (Payload.EndsWith("\n6"))
                     {
                         Stackdata = Stackdata.Substring(0, 3);
                         _pipeClient.Send(Stackdata, "TestPipe", 500);
@@ -787,8 +782,8 @@ namespace ServiceThreads
                 // Any failure in the read, parse or send is reported to the app as a disconnected
                 // UPS.
                 _pipeClient = new PipeClient();
-                test = "UPS USB not connected";
-                _pipeClient.Send(test, "TestPipe", 500);
+                notConnectedMessage = "UPS USB not connected";
+                _pipeClient.Send(notConnectedMessage, "TestPipe", 500);
 
                 PFOPower = "UPS USB not connected";
                 Stackdata = "UPS USB not connected";
@@ -832,8 +827,7 @@ namespace ServiceThreads
         private void PipesMessageHandler(string message)
         {
             
-            String path = @"C:\ups.txt";
-            string tx = "yy";
+            string command = "yy";
             try
             {
                 // The message layout is "FF WW t", for example "20 30 s". A message shorter than 7
@@ -842,8 +836,8 @@ namespace ServiceThreads
                 ShutdownFet = message.Substring(0, 2);
                 int.TryParse(ShutdownFet, out shutdownTime);
                 WindowsShutdown = message.Substring(3, 2);
-                tx = message.Substring(6, 1);
-                switch (tx)
+                command = message.Substring(6, 1);
+                switch (command)
                 {
                     case "s":
                         // Pausing the timed read stops its ReadExisting from taking the reply to
@@ -868,8 +862,8 @@ namespace ServiceThreads
                         serialPort1.DiscardInBuffer();
                         byte[] bRead5 = new Byte[] { 0x76 };
                         serialPort1.Write(bRead5, 0, bRead5.Length);
-                        String getDateTime2 = serialPort1.ReadLine().Trim('\r', '\n');
-                        _pipeClient.Send(getDateTime2, "TestPipe", 500);
+                        String version = serialPort1.ReadLine().Trim('\r', '\n');
+                        _pipeClient.Send(version, "TestPipe", 500);
                         break;
                }
 
