@@ -25,7 +25,7 @@ namespace NamedPipeClientSideWinform
             this.capsinfo_btn = new System.Windows.Forms.Button();
             this.charging_OFF_btn = new System.Windows.Forms.Button();
             this.output_Off_btn = new System.Windows.Forms.Button();
-            this.button1 = new System.Windows.Forms.Button();
+            this.eraseSelfTest_btn = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
             // textBox1
@@ -107,22 +107,22 @@ namespace NamedPipeClientSideWinform
             this.output_Off_btn.UseVisualStyleBackColor = true;
             this.output_Off_btn.Click += new System.EventHandler(this.output_Off_btn_Click);
             // 
-            // button1
+            // eraseSelfTest_btn
             // 
-            this.button1.Location = new System.Drawing.Point(132, 390);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(88, 21);
-            this.button1.TabIndex = 15;
-            this.button1.Text = "Erase Self-Test";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            this.eraseSelfTest_btn.Location = new System.Drawing.Point(132, 390);
+            this.eraseSelfTest_btn.Name = "eraseSelfTest_btn";
+            this.eraseSelfTest_btn.Size = new System.Drawing.Size(88, 21);
+            this.eraseSelfTest_btn.TabIndex = 15;
+            this.eraseSelfTest_btn.Text = "Erase Self-Test";
+            this.eraseSelfTest_btn.UseVisualStyleBackColor = true;
+            this.eraseSelfTest_btn.Click += new System.EventHandler(this.eraseSelfTest_btn_Click);
             // 
             // EngMenuForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(383, 438);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.eraseSelfTest_btn);
             this.Controls.Add(this.output_Off_btn);
             this.Controls.Add(this.charging_OFF_btn);
             this.Controls.Add(this.capsinfo_btn);
@@ -150,6 +150,6 @@ namespace NamedPipeClientSideWinform
         private System.Windows.Forms.Button capsinfo_btn;
         private System.Windows.Forms.Button charging_OFF_btn;
         private System.Windows.Forms.Button output_Off_btn;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button eraseSelfTest_btn;
     }
 }

@@ -57,7 +57,7 @@ namespace NamedPipeClientSideWinform
             
 
             output_Off_btn.Visible = false;
-            button1.Visible = false;
+            eraseSelfTest_btn.Visible = false;
             // This is called last, so the port and textBox1 already exist when it sets them up or
             // writes the notice text.
             SerialPortfunction();
@@ -77,8 +77,8 @@ namespace NamedPipeClientSideWinform
         public int GetVersionactivate = 0;
         private bool pressedCombo = false;
         private bool pressedCombo2 = false;
-        int counter1 = 0;
-        int counter2 = 0;
+        int capsInfoRetries = 0;
+        int getDataRetries = 0;
 
 
         //balancing timer routine: occurs every 500ms and processes the returned data and sends it to the UI
@@ -144,7 +144,7 @@ namespace NamedPipeClientSideWinform
             }
 
             // An "N/A" reply ends polling the same way a final result does.
-            if (self_test.StartsWith("N/A") || self_test.StartsWith("N/A"))
+            if (self_test.StartsWith("N/A"))
             {
                 textBox1.Text = self_test;//updates UI with current result
                 selfTest_Timer.Stop();
@@ -160,8 +160,8 @@ namespace NamedPipeClientSideWinform
         {
             
             
-            string com3 = "COM21";
-            string com4 = "COM21";
+            string foundPortName = "COM21";
+            string portName = "COM21";
             try
             {//create a management object with query
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM WIN32_SerialPort"))
@@ -185,33 +185,33 @@ namespace NamedPipeClientSideWinform
                             // to give the port name. For example, a remainder of "COM5)" becomes
                             // "COM5".
                             comPortNumber = item.Substring(14);
-                            com3 = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                            foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
                             // If several captions match, the last one in the list sets the port.
-                            com4 = com3;
+                            portName = foundPortName;
                         }
 
                         if (item.Substring(0, 6) == "7000Dy")//if new UPS
                         {
                             comportName = item.Substring(0, 6);
                             comPortNumber = item.Substring(16);
-                            com3 = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                            com4 = com3;
+                            foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                            portName = foundPortName;
                         }
 
                         if(item.Substring(0, 3) == "USB")
                         {
                             comportName = item.Substring(0, 3);
                             comPortNumber = item.Substring(17);
-                            com3 = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                            com4 = com3;
+                            foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                            portName = foundPortName;
                         }
 
                         if (item.Substring(0, 7) == "Silicon")
                         {
                             comportName = item.Substring(0, 7);
                             comPortNumber = item.Substring(40);
-                            com3 = comPortNumber.Substring(0, comPortNumber.Length - 1);
-                            com4 = com3;
+                            foundPortName = comPortNumber.Substring(0, comPortNumber.Length - 1);
+                            portName = foundPortName;
                         }
                     }
                 }
@@ -224,7 +224,7 @@ namespace NamedPipeClientSideWinform
                     // Errors are logged at Information level with event id 101 and category 1. The
                     // entry holds the port and name values as they were when the exception was
                     // thrown.
-                    eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Error in Comport/comportname/comportnumber: " + com4 + "  " + comportName + " " + comportName + " " + comPortNumber + ex, EventLogEntryType.Information, 101, 1);
+                    eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff") + " Error in Comport/comportname/comportnumber: " + portName + "  " + comportName + " " + comportName + " " + comPortNumber + ex, EventLogEntryType.Information, 101, 1);
                 }
 
                 serialPort1.Close();
@@ -245,7 +245,7 @@ namespace NamedPipeClientSideWinform
                             serialPort1.Close();
                         }
 
-                        serialPort1.PortName = com4;
+                        serialPort1.PortName = portName;
                         serialPort1.BaudRate = 19200;
                         serialPort1.Parity = Parity.Odd;
                         serialPort1.StopBits = StopBits.One;
@@ -266,7 +266,7 @@ namespace NamedPipeClientSideWinform
                             serialPort1.Close();
                         }
 
-                        serialPort1.PortName = com4;
+                        serialPort1.PortName = portName;
                         serialPort1.BaudRate = 9600;
                         serialPort1.Parity = Parity.None;
                         serialPort1.StopBits = StopBits.One;
@@ -282,7 +282,7 @@ namespace NamedPipeClientSideWinform
                 using (EventLog eventLog = new EventLog("Application"))
                 {
                     eventLog.Source = "UPS-Pritador";
-                    eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff")+" Error in Comport/comportname/comportnumber: "+ com4+ "  "+comportName + " " + comPortNumber + ex, EventLogEntryType.Information, 101, 1);
+                    eventLog.WriteEntry(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff")+" Error in Comport/comportname/comportnumber: "+ portName+ "  "+comportName + " " + comPortNumber + ex, EventLogEntryType.Information, 101, 1);
 
                 }
 
@@ -340,14 +340,14 @@ namespace NamedPipeClientSideWinform
                 textBox1.Text = PowerLoss.Remove(0, 13);
                 Cursor.Current = Cursors.Default;
             }
-            else if (counter2 <= 1)
+            else if (getDataRetries <= 1)
             {
                 // Any other reply repeats the whole exchange, twice at most as for the caps data,
                 // and each retry costs another 2300 ms.
-                counter2++;
+                getDataRetries++;
                 get_data_btn_Click(sender, e);
             }
-            counter2 = 0;
+            getDataRetries = 0;
 
             
 
@@ -377,7 +377,6 @@ namespace NamedPipeClientSideWinform
              selfTest_Timer.Stop();
             balancing_Timer.Stop();
             textBox1.Clear();
-            byte[] Command = new byte[] { 0x20 };
             serialPort1.Write("pritador1b\r\n");//sends to the serial port, the command to run the balancing test
             balancing_btn.Enabled = false;//deactivates button
             balancing_Timer.Start();//starts the balancing timer routine
@@ -390,15 +389,14 @@ namespace NamedPipeClientSideWinform
             selfTest_Timer.Stop();
             balancing_Timer.Stop();
             textBox1.Clear();
-            byte[] Command = new byte[] { 0x20 };
             serialPort1.Write("pritador1i\r\n");//sends to the serial port, the command to run the caps info
             Thread.Sleep(2300);
             String CapsInfo = serialPort1.ReadExisting();
 
             // The first two replies that do not start with "Cap" cause a retry. On the third call
-            // a reply starting with "Cap" or CRLF "Cap" is shown, and counter1 is reset whether or
-            // not it matched.
-            if (counter1 <= 1)
+            // a reply starting with "Cap" or CRLF "Cap" is shown, and capsInfoRetries is reset
+            // whether or not it matched.
+            if (capsInfoRetries <= 1)
             {
                 if (CapsInfo.StartsWith("Cap"))
                 {
@@ -407,7 +405,7 @@ namespace NamedPipeClientSideWinform
                 }
                 else
                 {
-                    counter1++;
+                    capsInfoRetries++;
                     capsinfo_btn_Click(sender, e);
                 }
             }
@@ -418,7 +416,7 @@ namespace NamedPipeClientSideWinform
                     textBox1.Text = CapsInfo;
                     Cursor.Current = Cursors.Default;
                 }
-                counter1 = 0;
+                capsInfoRetries = 0;
             }
         }
 
@@ -459,7 +457,7 @@ namespace NamedPipeClientSideWinform
                 // Both hidden buttons appear together. Each one hides itself after a single use,
                 // so the sequence must be entered again.
                 output_Off_btn.Visible = true;
-                button1.Visible = true;
+                eraseSelfTest_btn.Visible = true;
                 pressedCombo2 = false;
             }
         }
@@ -475,15 +473,15 @@ namespace NamedPipeClientSideWinform
         }
 
         // erase self-test button
-        private void button1_Click(object sender, EventArgs e)
+        private void eraseSelfTest_btn_Click(object sender, EventArgs e)
         {
             serialPort1.Write("pritador1e\r\n");
             Thread.Sleep(2300);
-            String CapsInfo = serialPort1.ReadExisting();
+            String EraseInfo = serialPort1.ReadExisting();
             // The erase reply is shown as read after the fixed wait, with no check of its content.
-            textBox1.Text = CapsInfo;
+            textBox1.Text = EraseInfo;
             Cursor.Current = Cursors.Default;
-            button1.Visible = false;
+            eraseSelfTest_btn.Visible = false;
         }
 
        

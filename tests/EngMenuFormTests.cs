@@ -82,7 +82,7 @@ namespace Tests
                     Assert.Equal(9600, port.BaudRate);
                     Assert.Equal(Parity.None, port.Parity);
                     Assert.False(Button(form, "output_Off_btn").Visible);
-                    Assert.False(Button(form, "button1").Visible);
+                    Assert.False(Button(form, "eraseSelfTest_btn").Visible);
                     Assert.True(Button(form, "selfTest_btn").Visible);
                 }
             }
@@ -197,7 +197,7 @@ namespace Tests
             {
                 Unlock(form);
                 Assert.True(Button(form, "output_Off_btn").Visible);
-                Assert.True(Button(form, "button1").Visible);
+                Assert.True(Button(form, "eraseSelfTest_btn").Visible);
             }
         }
 
@@ -221,10 +221,10 @@ namespace Tests
             using (var form = Open())
             {
                 Unlock(form);
-                Button(form, "button1").PerformClick();
+                Button(form, "eraseSelfTest_btn").PerformClick();
                 Assert.Equal("pritador1e\r\n", device.Got);
                 Assert.Equal("Self-test result erased\r\n", Text(form));
-                Assert.False(Button(form, "button1").Visible);
+                Assert.False(Button(form, "eraseSelfTest_btn").Visible);
             }
         }
 
@@ -336,7 +336,7 @@ namespace Tests
             {
                 Keys(form, "v m ctrl+shift+j m v");
                 Assert.False(Button(form, "output_Off_btn").Visible);
-                Assert.False(Button(form, "button1").Visible);
+                Assert.False(Button(form, "eraseSelfTest_btn").Visible);
             }
         }
     }
